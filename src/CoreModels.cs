@@ -4,6 +4,7 @@ using System.Text.Json.Serialization;
 namespace DalteRen.Launcher;
 
 internal sealed record CoreSnapshot(bool Configured,bool Connected,bool Authenticated,string Account,string Announcement,string Version,string LatestVersion,Product[] Products,LauncherUpdateFile? UpdateFile=null);
+internal sealed record Product(string Name);
 internal sealed record LauncherUpdateFile(string Url,string FileName,long Size,string Sha256);
 /// <summary>
 /// Durations are unsigned whole seconds, so they are never negative.
