@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -27,6 +28,23 @@ public partial class MainWindow : Window
         ModeOne.Checked += (_, _) => LauncherSettings.SaveMode(1);
         ModeTwo.Checked += (_, _) => LauncherSettings.SaveMode(2);
         ShowSnapshot(snapshot);
+        if (startCore) Loaded += OnLoaded;
+    }
+
+    private async void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var reply = await CoreClient.StartAsync(LauncherSettings.LoadMode(),
+                new Progress<StartupProgress>(progress => StatusLine.Text =
+                    string.Format(Text.Current["Progress"], progress.Stage, progress.Percent)));
+            StatusLine.Text = reply.Startup?.Message ?? reply.Message ?? (reply.Ok ? "" : reply.Code);
+            ShowSnapshot(reply.Snapshot);
+        }
+        catch (Exception exception) when (exception is TimeoutException or IOException or JsonException)
+        {
+            StatusLine.Text = string.Format(Text.Current["CoreUnreachable"], exception.Message);
+        }
     }
 
     private void ShowSnapshot(CoreSnapshot? snapshot)
