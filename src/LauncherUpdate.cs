@@ -98,8 +98,8 @@ internal static class LauncherUpdate
         try
         {
             // Redirects are not followed, and a 3xx response fails at EnsureSuccessStatusCode.
-            using var raw = new HttpClientHandler { AllowAutoRedirect = false };
-            using var client = new HttpClient(raw) { Timeout = TimeSpan.FromMinutes(5) };
+            using var handler = new HttpClientHandler { AllowAutoRedirect = false };
+            using var client = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(5) };
             using var response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
             // A missing Content-Length is accepted. The byte count in the loop then enforces the
@@ -128,7 +128,7 @@ internal static class LauncherUpdate
                 // A short download fails here too, and the hash is compared in constant time.
                 if (total != file.Size || !CryptographicOperations.FixedTimeEquals(
                         hash.GetHashAndReset(), Convert.FromHexString(file.Sha256)))
-                    throw new System.Security.Cryptography.CryptographicException(
+                    throw new CryptographicException(
                         "Launcher update SHA-256 verification failed.");
             }
 
