@@ -18,7 +18,7 @@ public partial class App : System.Windows.Application
         MainWindow = new MainWindow(
             true,
             null,
-            e.Args is { Length: 1 } args && args[0] == "--update-failed");
+            e.Args is ["--update-failed"]);
         MainWindow.Show();
     }
 }

@@ -13,7 +13,7 @@ internal static class LauncherSettings
             using var key = Registry.CurrentUser.OpenSubKey(path);
             // Only a stored integer of 2 gives mode 2. A missing key, any other value or another
             // value type falls back to 1.
-            return key?.GetValue("StartupMode") is int mode && mode == 2
+            return key?.GetValue("StartupMode") is 2
                 ? 2
                 : 1;
         }
